@@ -17,5 +17,10 @@ namespace Burst.Bcl
         /// Each root job and their reachable methods gets compiled into a distinct native library
         /// </summary>
         LibraryPerJob,
+
+        /// <summary>
+        /// The mode used when none is given
+        /// </summary>
+        Default = SingleLibrary,
     }
 }
