@@ -175,6 +175,8 @@ namespace Burst.Bcl
                 using (var diagnosticPrinterTask = DiagnosticPrinterTask.Create())
                 {
                     options.DynamicDiagnostic = diagnosticPrinterTask.Add;
+                    // The groups were cloned before the printer existed, and compile with their own options.
+                    options.Groups.ForEach(group => group.DynamicDiagnostic = diagnosticPrinterTask.Add);
 
                     // Warmup, compile once but ignore any timings/results
                     if (options.Warmup)
