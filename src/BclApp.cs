@@ -669,7 +669,16 @@ namespace Burst.Bcl
             {
                 foreach (var request in _input.GetConsumingEnumerable())
                 {
-                    var result = Process(request);
+                    LibraryCompilationResult result;
+                    try
+                    {
+                        result = Process(request);
+                    }
+                    catch (Exception e)
+                    {
+                        // A link failure is handed on like a compile failure, to be thrown on the main thread
+                        result = new LibraryCompilationResult(request, null) { CompilerException = e };
+                    }
                     _results.Add(result);
                 }
             }
