@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Linq;
 using Burst.Backend;
 using Burst.Compiler.IL.Aot;
-using Burst.Compiler.IL.Diagnostics;
 using Burst.Compiler.IL.Hashing.CacheRuntime;
 using Burst.Compiler.IL.Helpers;
 using Mono.Cecil;
@@ -146,12 +145,9 @@ namespace Burst.Compiler.IL
             _outputObjectFile = outputObjectFile;
             _hashCacheAssemblyStore = hashCacheAssemblyStore;
             _exportMethods = exportMethods;
-            AssemblyLoader = assemblyLoader;
             Backend = backend;
             TargetMachine = $"{options.Target}-{options.Platform}";
         }
-
-        public AssemblyLoader AssemblyLoader { get; }
 
         public ExtendedCompilerBackend Backend { get; }
 

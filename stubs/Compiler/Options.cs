@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using Burst.Backend;
 using Burst.Compiler.IL.DebugInfo;
-using Burst.Compiler.IL.Diagnostics;
 using Burst.Options;
 using Unity.Burst;
 
