@@ -153,6 +153,11 @@ public class BclOptions : AotCompilerOptions
             debugWriter.WriteLine("--method=" + method);
         }
 
+        foreach (var type in Types)
+        {
+            debugWriter.WriteLine("--type=" + type);
+        }
+
         if (!isGroup)
         {
             foreach (var item in RootAssemblies)
@@ -165,20 +170,15 @@ public class BclOptions : AotCompilerOptions
                 debugWriter.WriteLine("--assembly-folder=" + folder);
             }
 
-            foreach (var type in Types)
-            {
-                debugWriter.WriteLine("--type=" + type);
-            }
-
             foreach (var asm in Assemblies)
             {
                 debugWriter.WriteLine("--assembly=" + asm);
             }
 
             if (!string.IsNullOrEmpty(PatchedAssembliesOutputFolder))
-                debugWriter.WriteLine("--" + PatchedAssembliesOutputFolder);
+                debugWriter.WriteLine("--patched-assemblies-output-folder=" + PatchedAssembliesOutputFolder);
             if (!string.IsNullOrEmpty(PinvokeNameToPatch))
-                debugWriter.WriteLine("--" + PinvokeNameToPatch);
+                debugWriter.WriteLine("--pinvoke-name-to-patch=" + PinvokeNameToPatch);
 
             if (Verbose)
                 debugWriter.WriteLine("--verbose");
@@ -194,9 +194,7 @@ public class BclOptions : AotCompilerOptions
             // Written only when it differs from the default, which keeps the output short.
             if (OutputMode != BclOutputMode.Default)
                 debugWriter.WriteLine($"--{"output-mode="}{OutputMode}");
-        }
-        else
-        {
+
             foreach (var group in Groups)
             {
                 group.DumpTo(debugWriter);

@@ -190,9 +190,8 @@ namespace Burst.Bcl
 
                         options.LogTimings = oldLogTimings;
                         options.Warmup = false;
-                        // Reset leaves the stopwatch stopped at zero, so the first step timing of
-                        // the real pass reads 0ms until the next Restart.
-                        timer.Reset();
+                        // Restart so the first step timing of the real pass counts from here.
+                        timer.Restart();
                     }
 
                     BuildTheThing(options, ref timer);

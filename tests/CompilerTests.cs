@@ -45,11 +45,12 @@ namespace Bcl.Tests
         [Fact]
         public void GroupsKeepTheirOwnOptions()
         {
-            var bcl = CompileMethods("--float-mode=Fast", "--method=" + Scale, "--group", "--method=" + Add);
+            var bcl = CompileMethods("--float-mode=Fast", "--method=" + Scale, "--group", "--method=" + Add, "--group", "--assembly=" + Bcl.Game, "--type=Game.MathFunctions");
 
             Assert.Equal(0, bcl.ExitCode);
             var groups = bcl.Read("game.txt").Split("--group\n").Skip(1).ToArray();
-            Assert.Equal(2, groups.Length);
+            Assert.Equal(3, groups.Length);
+            Assert.Contains("--type=Game.MathFunctions\n", groups[2]);
             Assert.Contains("--float-mode=Fast\n", groups[0]);
             Assert.Contains(Scale + "--", groups[0]);
             Assert.DoesNotContain("--float-mode", groups[1]);
