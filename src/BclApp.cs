@@ -149,11 +149,9 @@ namespace Burst.Bcl
                 // Log the methods to compile and to witch hash name
                 try
                 {
-                    bool isLogEnabled = false;
-
                     // Logging of the resolved method list is turned on only by the presence of
                     // UNITY_BURST_DEBUG, whatever its value.
-                    isLogEnabled = isLogEnabled || Environment.GetEnvironmentVariable("UNITY_BURST_DEBUG") != null;
+                    bool isLogEnabled = Environment.GetEnvironmentVariable("UNITY_BURST_DEBUG") != null;
 
                     if (isLogEnabled)
                     {

@@ -38,8 +38,6 @@ namespace Burst.Bcl
                 BurstcApp.Start(args.Skip(1).ToArray());
                 return;
             }
-            var currentForeground = Console.ForegroundColor;
-
             var timer = Stopwatch.StartNew();
 
             // Target starts as Auto so that an unset --target is caught by the check below rather
@@ -275,12 +273,7 @@ namespace Burst.Bcl
                     individualTimer.Restart();
                 }
 
-                List<BclApp.MethodGroup> methodGroups = new List<BclApp.MethodGroup>();
                 var libraryCompilationRequests = bclApp.GetMethodsToCompile();
-                foreach (var libreq in libraryCompilationRequests)
-                {
-                    methodGroups.AddRange(libreq.MethodGroups);
-                }
 
                 // Listing mode prints each method as module name and encoded signature, then
                 // returns without compiling, printing a summary or writing any file.
