@@ -895,7 +895,7 @@ namespace Burst.Bcl
 
         private class CompilerRequest
         {
-            public CompilerRequest(int id, MethodGroup @group, AotModuleGroup moduleGroup, BclOptions options, bool checkCache)
+            public CompilerRequest(int id, MethodGroup group, AotModuleGroup moduleGroup, BclOptions options, bool checkCache)
             {
                 Id = id;
                 Group = group;
@@ -1100,7 +1100,7 @@ namespace Burst.Bcl
                         {
                             if (compiler != null)
                             {
-                                ((IDisposable)compiler).Dispose();
+                                compiler.Dispose();
                             }
                         }
                     }

@@ -193,7 +193,7 @@ public class BclOptions : AotCompilerOptions
 
             // Written only when it differs from the default, which keeps the output short.
             if (OutputMode != BclOutputMode.Default)
-                debugWriter.WriteLine($"--{"output-mode="}{OutputMode}");
+                debugWriter.WriteLine("--output-mode=" + OutputMode);
 
             foreach (var group in Groups)
             {
