@@ -847,9 +847,9 @@ namespace Burst.Bcl
                     compilerTotalStatistics.MergeOtherIntoUs(stats);
                 }
 
-                var timings = new BclLibraryResult(libraryRequest, linkOutputs, burstCompileTime, linkTime, 
+                var libraryResult = new BclLibraryResult(libraryRequest, linkOutputs, burstCompileTime, linkTime, 
                     totalTime, false, compilerTotalStatistics);
-                return new LibraryCompilationResult(libraryRequest, timings);
+                return new LibraryCompilationResult(libraryRequest, libraryResult);
             }
 
             public void Dispose()
@@ -1015,8 +1015,8 @@ namespace Burst.Bcl
                     var methods = new List<MethodReferenceWithLinkName>();
                     foreach (var item in request.Methods)
                     {
-                        var referenceString = item.EncodedMethodReference.DecodeMethodFromString();
-                        methods.Add(new MethodReferenceWithLinkName(_assemblyLoader.Resolve(referenceString), item.LinkName, null));
+                        var methodReference = item.EncodedMethodReference.DecodeMethodFromString();
+                        methods.Add(new MethodReferenceWithLinkName(_assemblyLoader.Resolve(methodReference), item.LinkName, null));
                     }
 
                     // All compilation against one backend is serialized; compiler threads that
@@ -1168,8 +1168,8 @@ namespace Burst.Bcl
             }
 
             var methodReference = method.DecodeMethodFromString();
-            var referenceWithHash = _assemblyLoader.Resolve(methodReference);
-            return new MethodReferenceWithLinkName(referenceWithHash, linkName, null);
+            var resolvedMethod = _assemblyLoader.Resolve(methodReference);
+            return new MethodReferenceWithLinkName(resolvedMethod, linkName, null);
         }
 
         private string HashMethod(MethodReference methodRef)
